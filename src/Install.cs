@@ -139,9 +139,11 @@ namespace DraneMex
                         }
                         else
                         {
-                            // An unparsable number makes TryParse write 0 into PreviewProgress,
-                            // not keep the 0.32 default.
-                            double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out o.PreviewProgress);
+                            double progress;
+                            if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out progress))
+                            {
+                                o.PreviewProgress = progress;
+                            }
                         }
                         break;
                     case "preview-dpi":
@@ -155,8 +157,11 @@ namespace DraneMex
                         }
                         else
                         {
-                            // An unparsable DPI makes TryParse write 0, replacing the 96 default.
-                            int.TryParse(value, out o.PreviewDpi);
+                            int dpi;
+                            if (int.TryParse(value, out dpi))
+                            {
+                                o.PreviewDpi = dpi;
+                            }
                         }
                         break;
                     // /D takes its value only in the "/D=path" form and never from the next
@@ -685,9 +690,9 @@ namespace DraneMex
         {
             try
             {
-                // The trailing backslash stops C:\Foo from matching C:\FooBar as an ancestor.
-                string c = Path.GetFullPath(candidate).TrimEnd('\\') + "\\";
-                string f = Path.GetFullPath(folder).TrimEnd('\\') + "\\";
+                // The trailing separator stops C:\Foo from matching C:\FooBar as an ancestor.
+                string c = Path.GetFullPath(candidate).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                string f = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 return f.StartsWith(c, StringComparison.OrdinalIgnoreCase);
             }
             catch (Exception)
@@ -749,7 +754,7 @@ namespace DraneMex
         /// </summary>
         void Extract(ZipArchive zip, string staging, long total, double from)
         {
-            string root = Path.GetFullPath(staging).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(staging).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             var buffer = new byte[256 * 1024];
             long done = 0;
             int files = 0;
