@@ -723,8 +723,8 @@ namespace DraneMex
             ulong free;
             try
             {
-                ulong dummy1, dummy2;
-                if (!SetupNative.GetDiskFreeSpaceEx(probe.TrimEnd('\\') + "\\", out free, out dummy1, out dummy2))
+                ulong totalBytes, totalFreeBytes;
+                if (!SetupNative.GetDiskFreeSpaceEx(probe.TrimEnd('\\') + "\\", out free, out totalBytes, out totalFreeBytes))
                 {
                     Log.Write("GetDiskFreeSpaceEx falhou ({0}); seguindo sem verificar.", Marshal.GetLastWin32Error());
                     return;
