@@ -67,7 +67,7 @@ namespace DraneMex
                     continue;
                 }
 
-                // "--dir=C:\..." or "/D C:\..."
+                // "--dir=C:\..." or "/D=C:\..."
                 string value = null;
                 int eq = key.IndexOf('=');
                 // eq > 0 requires a name before '=', so "--=x" keeps "=x" as the key and falls
